@@ -119,7 +119,7 @@ internal static partial class Lists
     }
 
     // How rich a booster is: the sum of its effects' distances from one.
-    private static float Worth(BoosterImplant b)
+    internal static float Worth(BoosterImplant b)
     {
         float s = 0f;
         var effects = b.Effects;
