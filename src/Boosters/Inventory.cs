@@ -431,6 +431,21 @@ static partial class Inventory {
         catch (Exception e) { if (_errors++ < 10) Plugin.L.LogError($"boosters: telling the game of the change: {e.Message}"); }
     }
 
+    // Whether the inventory needs dealing with: marked, a new settings version, another model, or a list
+    // that is another one or holds another count (looked at no more than four times a second).
+    static bool Changed(BoosterImplantInventoryModel model)
+    {
+        if (_dirty || _version != Settings.Version || model.Pointer != _model) return true;
+        if (Time.unscaledTime < _lookAt) return false;
+        _lookAt = Time.unscaledTime + 0.25f;
+        for (int c = 0; c < 3; c++)
+        {
+            var list = model.Categories[c]?.Inventory;
+            if ((list?.Pointer ?? IntPtr.Zero) != ListPtrs[c] || (list?.Count ?? -1) != Counts[c]) return true;
+        }
+        return false;
+    }
+
     static bool AnyPrepared(Il2CppSystem.Collections.Generic.List<BoosterImplantInventoryItem> list)
     {
         for (int i = 0; i < list.Count; i++) if (list[i] != null && list[i].Prepared) return true;

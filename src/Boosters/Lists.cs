@@ -5,7 +5,6 @@ using System.Reflection;
 using BepInEx.Core.Logging.Interpolation;
 using CellMenu;
 using DropServer.BoosterImplants;
-using Enemies;
 using GameData;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
@@ -14,7 +13,6 @@ using SNetwork;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.UI;
 
 namespace Boosters;
 
