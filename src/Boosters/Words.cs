@@ -21,17 +21,17 @@ internal static class Words
         for (int i = 0; effects != null && i < effects.Length; i++)
         {
             var fx = effects[i];
-            var block = BoosterImplantEffectDataBlock.GetBlock(fx.Id);
-            string name = block?.PublicShortName ?? BoosterImplantTemplateDataBlock.GetEffectPublicShortName(fx.Id);
+            string name = BoosterImplantTemplateDataBlock.GetEffectPublicShortName(fx.Id);
             if (string.IsNullOrEmpty(name)) continue;
-            parts.Add(($"{(fx.Value - 1f) * 100f:+0;-0}% {name}", fx.Value < 1f ? Part.Drawback : Part.Bonus, block?.Description ?? ""));
+            parts.Add(($"{(fx.Value - 1f) * 100f:+0;-0}% {name}", fx.Value < 1f ? Part.Drawback : Part.Bonus,
+                       BoosterImplantEffectDataBlock.GetBlock(fx.Id)?.Description ?? ""));
         }
         var conds = b?.Conditions;
         for (int i = 0; conds != null && i < conds.Length; i++)
         {
-            var block = BoosterImplantConditionDataBlock.GetBlock(conds[i]);
-            string name = block?.PublicShortName ?? BoosterImplantTemplateDataBlock.GetConditionPublicShortName(conds[i]);
-            if (!string.IsNullOrEmpty(name)) parts.Add((name, Part.Condition, block?.Description ?? ""));
+            string name = BoosterImplantTemplateDataBlock.GetConditionPublicShortName(conds[i]);
+            if (!string.IsNullOrEmpty(name))
+                parts.Add((name, Part.Condition, BoosterImplantConditionDataBlock.GetBlock(conds[i])?.Description ?? ""));
         }
         return parts;
     }
