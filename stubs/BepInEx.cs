@@ -123,7 +123,7 @@ namespace BepInEx.Logging
 namespace BepInEx.Core.Logging.Interpolation
 {
     [System.Runtime.CompilerServices.InterpolatedStringHandler]
-    public ref struct BepInExLogInterpolatedStringHandler
+    public class BepInExLogInterpolatedStringHandler
     {
         readonly StringBuilder _sb;
         public BepInExLogInterpolatedStringHandler(int literalLength, int formattedCount) { _sb = new StringBuilder(literalLength); }

@@ -98,8 +98,8 @@ internal static partial class Lists
         // with the instance id as the last key so equal entries keep a fixed order between
         // openings.
         List<(BoosterImplantInventoryItem Item, bool Fav, string Label, float Worth)> withKeys = mine
-          .Select(it => (it, Settings.IsFavourite(Inventory.Kind(it.Implant)),
-                         Label(it.Implant, false), Worth(it.Implant)))
+          .Select(it => (Item: it, Fav: Settings.IsFavourite(Inventory.Kind(it.Implant)),
+                         Label: Label(it.Implant, false), Worth: Worth(it.Implant)))
           .OrderBy(x => x.Fav ? 0 : 1)
           .ThenBy(x => x.Label, StringComparer.OrdinalIgnoreCase)
           .ThenByDescending(x => x.Worth)
@@ -349,6 +349,24 @@ internal static partial class Lists
 
         if (id != 0)
             Select(bar, id);
+    }
+
+    // Selects the list's slot holding the given booster, as a click on it would, and fills the
+    // details box for it.
+    private static void Select(CM_PlayerLobbyBar bar, uint id)
+    {
+        CM_ScrollWindow popup = bar.m_popupScrollWindow;
+        if (popup == null)
+            return;
+        foreach (CM_BoosterImplantSlotItem slot in popup.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true))
+        {
+            if (slot != null && !slot.IsEmpty && slot.BoosterImplant != null && slot.BoosterImplant.InstanceId == id)
+            {
+                bar.selectedBoosterImplantItem = slot;
+                bar.RefreshBoosterImplantInfo();
+                return;
+            }
+        }
     }
 
     // The selected booster, if it is one of the mod's own.

@@ -197,8 +197,8 @@ namespace Boosters {
         }
 
         // Textures
-        static Texture2D _sheetTex, _dotTex, _starTex, _ringTex;
-        static Sprite _sheet, _dot, _star, _ring;
+        static Texture2D _sheetTex, _dotTex, _starTex, _ringTex, _discTex, _infoTex;
+        static Sprite _sheet, _dot, _star, _ring, _disc, _info;
 
         /// The page's sheet: a white rounded rectangle (radius 10, nine-sliced so the corners stay that).
         public static Sprite Sheet() {
@@ -223,6 +223,18 @@ namespace Boosters {
             if (Gone(_ringTex)) { _ringTex = Texture(64, 64, (x, y) => StarAt(x, y, true), "star outline"); _ring = null; }
             if (Gone(_ring)) { _ring = Make(_ringTex, 64, Vector4.zero); }
             return _ring;
+        }
+        /// A filled circle, one unit across like the stars.
+        public static Sprite Disc() {
+            if (Gone(_discTex)) { _discTex = Texture(64, 64, (x, y) => Math.Clamp(30 - (float)Math.Sqrt((x + .5f - 32) * (x + .5f - 32) + (y + .5f - 32) * (y + .5f - 32)) + .5f, 0, 1), "disc"); _disc = null; }
+            if (Gone(_disc)) { _disc = Make(_discTex, 64, Vector4.zero); }
+            return _disc;
+        }
+        /// A small letter i (a dot over a stem), to lay on the disc.
+        public static Sprite InfoMark() {
+            if (Gone(_infoTex)) { _infoTex = Texture(64, 64, (x, y) => x >= 28 && x < 36 && (y >= 12 && y < 38 || y >= 44 && y < 52) ? 1 : 0, "info mark"); _info = null; }
+            if (Gone(_info)) { _info = Make(_infoTex, 64, Vector4.zero); }
+            return _info;
         }
 
         /// A copy of `template`'s text in `parent`, without its children and without any behaviour but the
