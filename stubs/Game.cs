@@ -334,6 +334,9 @@ namespace CellMenu
             if (t != null) t.text = text;
         }
 
+        // A copy carries the serialized fields only; the press callback is set in code.
+        internal override Component Copy() { var c = (CM_Item)base.Copy(); c.OnBtnPressCallback = null; return c; }
+
         /// A click on the item, as the game's cursor gives it.
         public void OnBtnPress()
         {

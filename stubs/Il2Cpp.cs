@@ -7,7 +7,8 @@ namespace Il2CppInterop.Runtime.InteropTypes
     public class Il2CppObjectBase
     {
         static long _next = 0x1000;
-        public IntPtr Pointer { get; } = new IntPtr(System.Threading.Interlocked.Add(ref _next, 16));
+        internal static IntPtr NewPointer() => new IntPtr(System.Threading.Interlocked.Add(ref _next, 16));
+        public IntPtr Pointer { get; internal set; } = NewPointer();
         public bool WasCollected { get; set; }
         public T TryCast<T>() where T : class => this as T;
         public Il2CppSystem.Type GetIl2CppType() => new Il2CppSystem.Type(GetType());

@@ -152,7 +152,10 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component
         {
-            var c = (T)Activator.CreateInstance(typeof(T), true);
+            // A type injected through ClassInjector has only the (IntPtr) constructor.
+            var c = typeof(T).GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, Type.EmptyTypes) != null
+                ? (T)Activator.CreateInstance(typeof(T), true)
+                : (T)Activator.CreateInstance(typeof(T), Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NewPointer());
             c.gameObject = this;
             Components.Add(c);
             if (c is MonoBehaviour b) MonoBehaviour.Live.Add(b);
@@ -203,7 +206,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
-        internal virtual Component Copy() { var c = (Component)MemberwiseClone(); c.Destroyed = false; return c; }
+        internal virtual Component Copy() { var c = (Component)MemberwiseClone(); c.Destroyed = false; c.Pointer = NewPointer(); return c; }
     }
 
     public class Transform : Component
