@@ -70,17 +70,16 @@ Section("4. Lobby list");
 Settings.All.On = true; World.Frames();
 World.MyBar.ShowBoosterImplantSelect(BoosterImplantCategory.Muted, -1);
 foreach (var name in World.Listed(World.MyBar)) Console.WriteLine("  " + name);
-var slots = World.MyBar.m_popupScrollWindow.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true);
+var slots = World.Slots(World.MyBar);
 Console.WriteLine($"{slots.Length} shown; the game's limit back at {DropServer.BoosterImplants.BoosterImplantConstants.InventoryLimitPerCategory[0]}; longest intro delay {slots.Max(s => s.IntroDelay):0.0}");
 
 Section("5. Favourites");
 var reject = World.MyBar.m_popupScrollWindow.InfoBox.m_infoRejectButton;
-string Reject() => reject.GetComponentInChildren<TMPro.TextMeshPro>(true).text;
 World.MyBar.selectedBoosterImplantItem = slots[4];
 World.MyBar.RefreshBoosterImplantInfo();
-Console.WriteLine($"Selected the fifth, {World.Listed(World.MyBar)[4]}: button '{Reject()}'");
+Console.WriteLine($"Selected the fifth, {World.Listed(World.MyBar)[4]}: button '{World.RejectText(World.MyBar)}'");
 reject.OnBtnPress();
-Console.WriteLine($"Pressed: button now '{Reject()}', first listed {World.Listed(World.MyBar)[0]}");
+Console.WriteLine($"Pressed: button now '{World.RejectText(World.MyBar)}', first listed {World.Listed(World.MyBar)[0]}");
 
 Section("6. Drop booster");
 var modMuted = World.Slot(World.MyBar, Inventory.Of(0)[0].InstanceId);
@@ -91,7 +90,7 @@ Settings.All.On = false; World.Frames();
 World.MyBar.ShowBoosterImplantSelect(BoosterImplantCategory.Muted, -1);
 World.MyBar.selectedBoosterImplantItem = World.Slot(World.MyBar, 2);
 World.MyBar.RefreshBoosterImplantInfo();
-World.MyBar.m_popupScrollWindow.GetComponentsInChildren<CM_Item>(true).First(i => i.gameObject.name == "Boosters drop button").OnBtnPress();
+World.DropButton(World.MyBar).OnBtnPress();
 Console.WriteLine($"Own booster 2 dropped through the game's drop: still owned {inventory.Owned.Any(i => i.InstanceId == 2)}, muted now {World.Count(0)}");
 GlobalPopupMessageManager.HidePopup();
 

@@ -72,11 +72,22 @@ public static class World
     public static void Frames(int n = 1) => PlayerLoop.Run(n);
 
     /// The names in the lobby bar's booster popup, top to bottom.
-    public static string[] Listed(CM_PlayerLobbyBar bar)
-        => bar.m_popupScrollWindow.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true).Where(s => s != null).Select(s => s.m_nameText.text).ToArray();
+    /// The slots of the lobby bar's booster popup, top to bottom.
+    public static CM_BoosterImplantSlotItem[] Slots(CM_PlayerLobbyBar bar)
+        => bar.m_popupScrollWindow.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true).Where(s => s != null).ToArray();
+
+    public static string[] Listed(CM_PlayerLobbyBar bar) => Slots(bar).Select(s => s.m_nameText.text).ToArray();
 
     public static CM_BoosterImplantSlotItem Slot(CM_PlayerLobbyBar bar, uint id)
-        => bar.m_popupScrollWindow.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true).First(s => s != null && s.BoosterImplant?.InstanceId == id);
+        => Slots(bar).First(s => s.BoosterImplant?.InstanceId == id);
+
+    /// The text of the details box's second button.
+    public static string RejectText(CM_PlayerLobbyBar bar)
+        => bar.m_popupScrollWindow.InfoBox.m_infoRejectButton.GetComponentInChildren<TMPro.TextMeshPro>(true).text;
+
+    /// The details box's own drop button, if the plug-in made one.
+    public static CM_Item DropButton(CM_PlayerLobbyBar bar)
+        => bar.m_popupScrollWindow.GetComponentsInChildren<CM_Item>(true).FirstOrDefault(i => i.gameObject.name == "Boosters drop button");
 
     /// The organizer's buttons of one kind ("row", "row drop", "tab …").
     public static CM_Item[] Buttons(string name)

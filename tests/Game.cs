@@ -1,7 +1,6 @@
 // The loader and the game for the tests: one load of the plug-in per run (its patches and state are
 // process-wide), the example's game state, and a way back to a plain lobby before each test.
 using System.IO;
-using System.Linq;
 using BepInEx;
 using Boosters;
 using CellMenu;
@@ -44,14 +43,8 @@ static class Game
     {
         if (GuiManager.GlobalPopupMessageLayer.Popup == null) GlobalPopupMessageManager.ShowPopup(new PopupMessage { Header = "Notice" });
         World.MyBar.ShowBoosterImplantSelect(category, -1);
-        return Slots(World.MyBar);
+        return World.Slots(World.MyBar);
     }
-
-    public static CM_BoosterImplantSlotItem[] Slots(CM_PlayerLobbyBar bar)
-        => bar.m_popupScrollWindow.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true).Where(s => s != null).ToArray();
-
-    public static string RejectText(CM_PlayerLobbyBar bar)
-        => bar.m_popupScrollWindow.InfoBox.m_infoRejectButton.GetComponentInChildren<TMPro.TextMeshPro>(true).text;
 
     public static void Select(CM_PlayerLobbyBar bar, CM_BoosterImplantSlotItem slot)
     {

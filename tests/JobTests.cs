@@ -84,12 +84,12 @@ public class JobTests
         uint id = slot.BoosterImplant.InstanceId;
         string kind = Inventory.Kind(slot.BoosterImplant);
         Game.Select(World.MyBar, slot);
-        Assert.Equal("Add to Favourites", Game.RejectText(World.MyBar));
+        Assert.Equal("Add to Favourites", World.RejectText(World.MyBar));
 
         World.MyBar.m_popupScrollWindow.InfoBox.m_infoRejectButton.OnBtnPress();
-        Assert.Equal(id, Game.Slots(World.MyBar)[0].BoosterImplant.InstanceId);
-        Assert.StartsWith("<color=orange>", Game.Slots(World.MyBar)[0].m_nameText.text);
-        Assert.Equal("Remove Favourite", Game.RejectText(World.MyBar));
+        Assert.Equal(id, World.Slots(World.MyBar)[0].BoosterImplant.InstanceId);
+        Assert.StartsWith("<color=orange>", World.Slots(World.MyBar)[0].m_nameText.text);
+        Assert.Equal("Remove Favourite", World.RejectText(World.MyBar));
         Game.Restart();
         Assert.True(Settings.IsFavourite(kind));
 
@@ -104,7 +104,7 @@ public class JobTests
         World.Own(60, 100, 1, [(1, 1.1f)], []);
         Inv._CommitPendingTransactions_b__36_0();
         Game.Select(World.MyBar, Game.GameList(BoosterImplantCategory.Muted).First(s => s.BoosterImplant.InstanceId == 60));
-        World.MyBar.m_popupScrollWindow.GetComponentsInChildren<CellMenu.CM_Item>(true).First(i => i.gameObject.name == "Boosters drop button").OnBtnPress();
+        World.DropButton(World.MyBar).OnBtnPress();
         Assert.DoesNotContain(Inv.Owned, i => i.InstanceId == 60);
 
         Settings.All.On = true;

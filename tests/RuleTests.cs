@@ -150,21 +150,18 @@ public class ListRules
     {
         Game.Fresh();
         Game.Select(World.MyBar, Game.GameList(BoosterImplantCategory.Muted).First(s => s.BoosterImplant.InstanceId == 1));
-        Assert.Equal("Add to Favourites", Game.RejectText(World.MyBar));
-        Assert.True(DropButton(World.MyBar).gameObject.activeSelf);
+        Assert.Equal("Add to Favourites", World.RejectText(World.MyBar));
+        Assert.True(World.DropButton(World.MyBar).gameObject.activeSelf);
 
         Settings.All.On = true;
         World.Frames();
         Game.Select(World.MyBar, Game.GameList(BoosterImplantCategory.Muted)[0]);
-        Assert.False(DropButton(World.MyBar).gameObject.activeSelf);
+        Assert.False(World.DropButton(World.MyBar).gameObject.activeSelf);
 
         World.FriendBar.ShowBoosterImplantTeamView(BoosterImplantCategory.Muted, World.Friend);
-        Game.Select(World.FriendBar, Game.Slots(World.FriendBar)[0]);
-        Assert.DoesNotContain(World.FriendBar.m_popupScrollWindow.GetComponentsInChildren<CM_Item>(true), i => i.gameObject.name == "Boosters drop button" && i.gameObject.activeSelf);
+        Game.Select(World.FriendBar, World.Slots(World.FriendBar)[0]);
+        Assert.False(World.DropButton(World.FriendBar)?.gameObject.activeSelf ?? false);
     }
-
-    static CM_Item DropButton(CM_PlayerLobbyBar bar)
-        => bar.m_popupScrollWindow.GetComponentsInChildren<CM_Item>(true).First(i => i.gameObject.name == "Boosters drop button");
 }
 
 public class OrganizerRules
