@@ -444,7 +444,6 @@ namespace CellMenu
         public SNetwork.SNet_Player m_player;
         public CM_BoosterImplantSlotItem selectedBoosterImplantItem;
         public CM_ScrollWindow m_popupScrollWindow;
-        public BoosterImplantCategory ShownCategory;
         public bool TeamView;
 
         public static CM_PlayerLobbyBar Make(SNetwork.SNet_Player player)
@@ -490,7 +489,6 @@ namespace CellMenu
         [NoInline(MethodImplOptions.NoInlining)]
         public void UpdateBoosterSelectionPoup(BoosterImplantCategory category)
         {
-            ShownCategory = category;
             var window = m_popupScrollWindow;
             foreach (var old in window.GetComponentsInChildren<CM_BoosterImplantSlotItem>(true)) Destroy(old.gameObject);
             window.gameObject.SetActive(true);
