@@ -91,9 +91,9 @@ static partial class Inventory {
             }
             var conds = Ids32(t.Conditions);
             var condChoice = Ids32(t.RandomConditions);
-            // The longer end of the duration range, rounded, and at least 1: a range of (1.2, 2.6)
-            // gives 3.
-            int secs = Math.Max(1, Mathf.RoundToInt(Math.Max(t.DurationRange.x, t.DurationRange.y)));
+            // The uses: the longer end of the duration range, rounded, and at least 1: a range of
+            // (1.2, 2.6) gives 3.
+            int uses = Math.Max(1, Mathf.RoundToInt(Math.Max(t.DurationRange.x, t.DurationRange.y)));
             foreach (var picked in Combinations(groupsList))
             {
                 var fx = fixedEffects.Concat(picked).ToList();
@@ -101,9 +101,9 @@ static partial class Inventory {
                 if (fx.Count == 0) continue;
                 // Without random conditions one booster gets the fixed ones. Otherwise there is
                 // one booster per random condition, each added to the fixed ones.
-                if (condChoice.Count == 0) Add(cat, Make(t.persistentID, secs, fx, conds), counts);
+                if (condChoice.Count == 0) Add(cat, Make(t.persistentID, uses, fx, conds), counts);
                 else foreach (uint c in condChoice)
-                    Add(cat, Make(t.persistentID, secs, fx, conds.Append(c).ToList()), counts);
+                    Add(cat, Make(t.persistentID, uses, fx, conds.Append(c).ToList()), counts);
             }
         }
         _built = true;

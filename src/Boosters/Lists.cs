@@ -116,7 +116,7 @@ internal static partial class Lists
         return ordered;
     }
 
-    // How rich a booster is: the sum of its effects' distances from one.
+    // How rich a booster is: the sum of its effects' values less one, so a drawback counts against it.
     internal static float Worth(BoosterImplant b)
     {
         float s = 0f;

@@ -656,7 +656,7 @@ internal static class Organizer
     {
         TabArt t = new TabArt { Label = label, On = on };
         t.Bg = Sheet(b, on ? TabOn : TabBg, 1, "tab " + name);
-        if (on) t.Under = Bar(new Box(b.X0 + b.H * 0.25f, b.Y0, b.X1 - b.H * 0.25f, b.Y0 + Math.Max(b.H * 0.07f, MaxScale)), Gold, 2, "tab line");
+        if (on) t.Under = Bar(new Box(b.X0 + b.H * 0.25f, b.Y0, b.X1 - b.H * 0.25f, b.Y0 + Math.Max(b.H * 0.07f, 1.5f)), Gold, 2, "tab line");
         t.Text = Text(b.Inset(b.H * 0.2f, 0f), b.H * 0.42f, TextAlignmentOptions.Center, "", "tab " + name);
         TabArts.Add(t);
         PaintTab(t);
@@ -956,7 +956,7 @@ internal static class Organizer
                 {
                     // The picture's size is clamped to between 0.2 and 1.5 of the background's
                     // height.
-                    scale = Math.Clamp(fgH / bgH, 0.2f, MaxScale);
+                    scale = Math.Clamp(fgH / bgH, 0.2f, 1.5f);
                     Vector3 bc = _plane.InverseTransformPoint(bb.center);
                     Vector3 fc = _plane.InverseTransformPoint(fb.center);
                     float bgHere = Math.Abs(_plane.InverseTransformVector(new Vector3(0f, bgH, 0f)).y);   // the offsets are in background heights
@@ -1225,18 +1225,18 @@ internal static class Organizer
     {
         // Esc or B closes, Q E or the bumpers step the category (1 2 3 pick it), Tab or X switches the view, F or Y
         // marks the lit row, Page Up/Down, the wheel or the triggers turn the page.
-        int category = -1, page = 0, view = 0;
+        int category = -1, step = 0, turn = 0;
         bool close = Input.GetKeyDown(KeyCode.Escape), toggleView = Input.GetKeyDown(KeyCode.Tab), mark = Input.GetKeyDown(KeyCode.F);
-        if (Input.GetKeyDown(KeyCode.Q)) page = -1;
-        if (Input.GetKeyDown(KeyCode.E)) page = 1;
+        if (Input.GetKeyDown(KeyCode.Q)) step = -1;
+        if (Input.GetKeyDown(KeyCode.E)) step = 1;
         if (Input.GetKeyDown(KeyCode.Alpha1) || Input.GetKeyDown(KeyCode.Keypad1)) category = 0;
         if (Input.GetKeyDown(KeyCode.Alpha2) || Input.GetKeyDown(KeyCode.Keypad2)) category = 1;
         if (Input.GetKeyDown(KeyCode.Alpha3) || Input.GetKeyDown(KeyCode.Keypad3)) category = 2;
-        if (Input.GetKeyDown(KeyCode.PageUp)) view = -1;
-        if (Input.GetKeyDown(KeyCode.PageDown)) view = 1;
+        if (Input.GetKeyDown(KeyCode.PageUp)) turn = -1;
+        if (Input.GetKeyDown(KeyCode.PageDown)) turn = 1;
         float wheel = Input.mouseScrollDelta.y;
-        if      (wheel >  0.1f) view = -1;   // wheel up: page back
-        else if (wheel < -0.1f) view = 1;
+        if      (wheel >  0.1f) turn = -1;   // wheel up: page back
+        else if (wheel < -0.1f) turn = 1;
 
         var devices = InControl.InputManager.Devices;
         for (int i = 0; devices != null && i < devices.Count; i++)
@@ -1246,20 +1246,20 @@ internal static class Organizer
             if (d.Action2.WasPressed) close = true;
             if (d.Action3.WasPressed) toggleView = true;
             if (d.Action4.WasPressed) mark = true;
-            if (d.LeftBumper.WasPressed) page = -1;
-            if (d.RightBumper.WasPressed) page = 1;
-            if (d.LeftTrigger.WasPressed) view = -1;
-            if (d.RightTrigger.WasPressed) view = 1;
+            if (d.LeftBumper.WasPressed) step = -1;
+            if (d.RightBumper.WasPressed) step = 1;
+            if (d.LeftTrigger.WasPressed) turn = -1;
+            if (d.RightTrigger.WasPressed) turn = 1;
         }
 
         // Only one thing happens per frame, in this order: close, category, view, favourite, then
         // page. Each branch returns, so a category change also drops a page turn asked for in the
         // same frame.
         if (close) { GlobalPopupMessageManager.HidePopup(); return; }
-        // Q, E and the bumpers leave a step in `page`, and that step moves the category, wrapping
+        // Q, E and the bumpers leave a step in `step`, and that step moves the category, wrapping
         // round. For example, category 0 with Q gives (0 - 1 + 3) % 3 = 2. A number key has
         // already set `category`, so it wins over the step.
-        if (category < 0 && page != 0) category = (_category + page + 3) % 3;
+        if (category < 0 && step != 0) category = (_category + step + 3) % 3;
         if (category >= 0 && category != _category) { SetCategory(category); return; }
         if (toggleView) { SetView(_view == View.All ? View.Favourites : View.All); return; }
         if (mark)
@@ -1268,9 +1268,9 @@ internal static class Organizer
             if (first != null) Mark(first);
             return;
         }
-        // PageUp/PageDown, the wheel and the triggers leave their step in `view`, and that step
+        // PageUp/PageDown, the wheel and the triggers leave their step in `turn`, and that step
         // turns the page. With a single page it is ignored.
-        if (view != 0 && _pages > 1) Turn(view);
+        if (turn != 0 && _pages > 1) Turn(turn);
     }
 
     // ---- what the row presses do -------------------------------------------------------------------------------------
