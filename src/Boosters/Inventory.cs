@@ -210,8 +210,8 @@ static partial class Inventory {
         return Math.Clamp((float)(Math.Round((min + (max - min) * u) * 100) / 100), min, max);
     }
 
-    // The highest value an effect can have on a template, among its fixed effects first and then
-    // its random groups; 0 when the template does not have it.
+    // The highest value an effect has at the first place on a template that holds it, its fixed
+    // effects first and then its random groups; 0 when the template does not have it.
     public static float Best(BoosterImplantTemplateDataBlock t, uint effect)
     {
         if (t == null) return 0;
