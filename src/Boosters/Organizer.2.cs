@@ -1256,9 +1256,9 @@ internal static class Organizer
         // page. Each branch returns, so a category change also drops a page turn asked for in the
         // same frame.
         if (close) { GlobalPopupMessageManager.HidePopup(); return; }
-        // Q, E and the bumpers leave a step in `step`, and that step moves the category, wrapping
-        // round. For example, category 0 with Q gives (0 - 1 + 3) % 3 = 2. A number key has
-        // already set `category`, so it wins over the step.
+        // Q, E and the bumpers step the category, wrapping round. For example, category 0 with Q
+        // gives (0 - 1 + 3) % 3 = 2. A number key has already set `category`, so it wins over the
+        // step.
         if (category < 0 && step != 0) category = (_category + step + 3) % 3;
         if (category >= 0 && category != _category) { SetCategory(category); return; }
         if (toggleView) { SetView(_view == View.All ? View.Favourites : View.All); return; }
@@ -1268,8 +1268,8 @@ internal static class Organizer
             if (first != null) Mark(first);
             return;
         }
-        // PageUp/PageDown, the wheel and the triggers leave their step in `turn`, and that step
-        // turns the page. With a single page it is ignored.
+        // PageUp/PageDown, the wheel and the triggers turn the page. With a single page the turn is
+        // ignored.
         if (turn != 0 && _pages > 1) Turn(turn);
     }
 
