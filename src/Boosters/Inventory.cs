@@ -270,9 +270,9 @@ static partial class Inventory {
                     bool anyBetter = false;
                     for (int j = 0; j < fx.Length; j++)
                     {
-                        float b2 = Best(b.Template, fx[j].Id);
+                        float top = Best(b.Template, fx[j].Id);
                         // An effect the template does not have keeps its value.
-                        best[j] = b2 > 0 ? b2 : fx[j].Value;
+                        best[j] = top > 0 ? top : fx[j].Value;
                         anyBetter |= Math.Abs(best[j] - fx[j].Value) > 0.0001f;
                     }
                     // Values are remembered only when something is about to change. On a later
@@ -350,21 +350,21 @@ static partial class Inventory {
         bool all = Settings.All.On;
         // With All boosters off during an expedition the removal below is skipped, so the mod's
         // boosters are taken out only after it.
-        bool mustMark = !all && GameStateManager.IsInExpedition; // the mod's boosters stay in the lists during an expedition
-        bool hasPeer = SNetwork.SNet.LocalPlayer != null; // the local player exists
-        bool inGroup = false, mineChanged = false, pullOff = false;
+        bool keepMine = !all && GameStateManager.IsInExpedition; // the mod's boosters stay in the lists during an expedition
+        bool hasPlayer = SNetwork.SNet.LocalPlayer != null; // the local player exists
+        bool activeChanged = false, mineChanged = false, retry = false;
         // _mode starts null, so the first check outside an expedition counts as neither turning on
         // nor off. Since _mode only moves outside an expedition, a change made during one is acted
         // on after it.
-        bool joined = !GameStateManager.IsInExpedition && all && _mode == false; // All boosters just turned on
-        bool left = !GameStateManager.IsInExpedition && !all && _mode == true;   // or off
+        bool turnedOn = !GameStateManager.IsInExpedition && all && _mode == false; // All boosters just turned on
+        bool turnedOff = !GameStateManager.IsInExpedition && !all && _mode == true;   // or off
         if (!GameStateManager.IsInExpedition) _mode = all;
-        if (joined || left) Settings.ForgetEquipped();
+        if (turnedOn || turnedOff) Settings.ForgetEquipped();
         for (int c = 0; c < 3; c++)
         {
             var list = lists[c];
             if (list == null) continue;
-            if (joined) // the player's own boosters are taken off
+            if (turnedOn) // the player's own boosters are taken off
             {
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -372,7 +372,7 @@ static partial class Inventory {
                     if (o != null && o.Prepared && !IsMine(o.InstanceId))
                     {
                         o.Prepared = false;
-                        inGroup = true;
+                        activeChanged = true;
                         if (_said++ < 30) Plugin.L.LogInfo($"boosters: your own {Lists.Label(o.Implant, false)} taken off (All boosters unlocked on)");
                     }
                 }
@@ -385,15 +385,15 @@ static partial class Inventory {
                 mineChanged |= added > 0;
                 uint worn = Settings.Equipped(c);
                 // The remembered mod booster is put on only when nothing in the category is worn.
-                if (worn != 0 && IsMine(worn) && !AnyPrepared(list) && !hasPeer)
-                    pullOff = true; // no local player yet: try again on the next check
+                if (worn != 0 && IsMine(worn) && !AnyPrepared(list) && !hasPlayer)
+                    retry = true; // no local player yet: try again on the next check
                 else if (worn != 0 && IsMine(worn) && !AnyPrepared(list)) // the remembered one put on again
                 {
                     var o = Mine[c].FirstOrDefault(x => x.InstanceId == worn);
-                    if (o != null) { o.Prepared = true; inGroup = true; if (_said++ < 30) Plugin.L.LogInfo($"boosters: {Lists.Label(o.Implant, false)} put on again"); }
+                    if (o != null) { o.Prepared = true; activeChanged = true; if (_said++ < 30) Plugin.L.LogInfo($"boosters: {Lists.Label(o.Implant, false)} put on again"); }
                 }
             }
-            else if (!mustMark)
+            else if (!keepMine)
             {
                 // Backwards, so RemoveAt does not skip the item after a removed one.
                 for (int i = list.Count - 1; i >= 0; i--)
@@ -402,7 +402,7 @@ static partial class Inventory {
                     if (o != null && IsMine(o.InstanceId))
                     {
                         // A worn mod booster taken out means the active boosters changed.
-                        inGroup |= o.Prepared;
+                        activeChanged |= o.Prepared;
                         o.Prepared = false;
                         list.RemoveAt(i);
                         mineChanged = true;
@@ -418,15 +418,15 @@ static partial class Inventory {
             Counts[c] = lists[c]?.Count ?? -1;
         }
         _version = Settings.Version;
-        // A pulled-off retry keeps the inventory marked for the next check; otherwise the mark is
+        // A retry keeps the inventory marked for the next check; otherwise the mark is
         // cleared.
-        _dirty = pullOff;
+        _dirty = retry;
         if (mineChanged && _said++ < 30) Plugin.L.LogInfo(all ? "boosters: the mod's boosters are in the game's inventory" : "boosters: the mod's boosters taken out of the game's inventory (All boosters unlocked off)");
         // The game's listeners are told only when something changed.
         try
         {
-            if (inGroup && mgr.OnActiveBoosterImplantsChanged != null) mgr.OnActiveBoosterImplantsChanged.Invoke();
-            if ((inGroup || mineChanged) && mgr.OnBoosterImplantInventoryChanged != null) mgr.OnBoosterImplantInventoryChanged.Invoke();
+            if (activeChanged && mgr.OnActiveBoosterImplantsChanged != null) mgr.OnActiveBoosterImplantsChanged.Invoke();
+            if ((activeChanged || mineChanged) && mgr.OnBoosterImplantInventoryChanged != null) mgr.OnBoosterImplantInventoryChanged.Invoke();
         }
         catch (Exception e) { if (_errors++ < 10) Plugin.L.LogError($"boosters: telling the game of the change: {e.Message}"); }
     }
@@ -500,7 +500,7 @@ static partial class Inventory {
             {
                 if (!PersistentInventoryManager.TryGetBoosterImplant(instanceId, out var item) || item?.Implant == null) return;
                 if (item.Prepared)
-                    Settings.SetEquipped((int)item.Implant.Category, IsMine(instanceId) ? (uint)instanceId : 0);
+                    Settings.SetEquipped((int)item.Implant.Category, IsMine(instanceId) ? instanceId : 0);
             }
             catch (Exception e) { if (_errors++ < 10) Plugin.L.LogError($"boosters: a booster put on: {e.Message}"); }
         }
