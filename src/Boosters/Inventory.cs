@@ -8,7 +8,7 @@ using GameData;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using BooEffect = BoosterImplant.Effect;
+using ImplantEffect = BoosterImplant.Effect;
 
 namespace Boosters;
 
@@ -252,7 +252,7 @@ static partial class Inventory {
                 }
             }
         // the player's own boosters
-        int rolled = 0;
+        int atBest = 0;
         int kept = 0;
         var seen = new HashSet<nint>();
         foreach (var inventory in lists)
@@ -288,7 +288,7 @@ static partial class Inventory {
                     }
                     // Counts every own booster looked at with Perfect boosters on, whether raised
                     // or already at its best.
-                    rolled++;
+                    atBest++;
                 }
                 else if (Rolled.TryGetValue(item.Pointer, out var r))
                 {
@@ -311,14 +311,14 @@ static partial class Inventory {
             {
                 _statsSaid = said;
                 Plugin.L.LogInfo(perfect
-                    ? $"boosters: stats: every booster at its best (Perfect boosters): the mod's {Ids.Count}, {rolled} of your own"
+                    ? $"boosters: stats: every booster at its best (Perfect boosters): the mod's {Ids.Count}, {atBest} of your own"
                     : $"boosters: stats: the mod's {Ids.Count} as rolled, your own {kept} with their own stats");
             }
         }
     }
 
     static string _statsSaid;
-    static void Set(Il2CppStructArray<BooEffect> fx, int i, float v)
+    static void Set(Il2CppStructArray<ImplantEffect> fx, int i, float v)
     {
         var e = fx[i];
         if (Math.Abs(e.Value - v) < 1e-5f) return; // a value is only written when it changes
@@ -353,12 +353,12 @@ static partial class Inventory {
         bool keepMine = !all && GameStateManager.IsInExpedition; // the mod's boosters stay in the lists during an expedition
         bool hasPlayer = SNetwork.SNet.LocalPlayer != null; // the local player exists
         bool activeChanged = false, mineChanged = false, retry = false;
-        // _mode starts null, so the first check outside an expedition counts as neither turning on
-        // nor off. Since _mode only moves outside an expedition, a change made during one is acted
+        // _lastAll starts null, so the first check outside an expedition counts as neither turning on
+        // nor off. Since _lastAll only moves outside an expedition, a change made during one is acted
         // on after it.
-        bool turnedOn = !GameStateManager.IsInExpedition && all && _mode == false; // All boosters just turned on
-        bool turnedOff = !GameStateManager.IsInExpedition && !all && _mode == true;   // or off
-        if (!GameStateManager.IsInExpedition) _mode = all;
+        bool turnedOn = !GameStateManager.IsInExpedition && all && _lastAll == false; // All boosters just turned on
+        bool turnedOff = !GameStateManager.IsInExpedition && !all && _lastAll == true;   // or off
+        if (!GameStateManager.IsInExpedition) _lastAll = all;
         if (turnedOn || turnedOff) Settings.ForgetEquipped();
         for (int c = 0; c < 3; c++)
         {
@@ -459,7 +459,7 @@ static partial class Inventory {
     static float _lookAt;
     static int _errors, _said;
     static bool _dirty = true;    // deal with the inventory again on the next check
-    static bool? _mode;           // whether All boosters was on at the last check outside an expedition
+    static bool? _lastAll;        // whether All boosters was on at the last check outside an expedition
 
     // When a level is cleaned up the mod forgets which of its boosters were worn.
     [HarmonyPatch(typeof(PersistentInventoryManager), nameof(PersistentInventoryManager.OnLevelCleanup))]
