@@ -69,7 +69,7 @@ internal static partial class Lists
     private static Il2CppSystem.Collections.Generic.List<BoosterImplantInventoryItem> Ordered(
       Il2CppSystem.Collections.Generic.List<BoosterImplantInventoryItem> real, int c, out int favourites)
     {
-        List<BoosterImplantInventoryItem> mine = new List<BoosterImplantInventoryItem>();
+        List<BoosterImplantInventoryItem> entries = new List<BoosterImplantInventoryItem>();
 
         IReadOnlyList<BoosterImplantInventoryItem> own = Inventory.Of(c);
 
@@ -78,7 +78,7 @@ internal static partial class Lists
         bool ownFront = Settings.All.On && own.Count > 0 && real.Contains(own[0]);
 
         if (ownFront)
-            mine.AddRange(own);
+            entries.AddRange(own);
 
         for (int i = 0; i < real.Count; i++)
         {
@@ -91,13 +91,13 @@ internal static partial class Lists
             if (ownFront && !it.Prepared)
                 continue;
 
-            mine.Add(it);
+            entries.Add(it);
         }
 
         // Sort order is favourites, then label ignoring case, then higher worth, then more uses,
         // with the instance id as the last key so equal entries keep a fixed order between
         // openings.
-        List<(BoosterImplantInventoryItem Item, bool Fav, string Label, float Worth)> withKeys = mine
+        List<(BoosterImplantInventoryItem Item, bool Fav, string Label, float Worth)> withKeys = entries
           .Select(it => (Item: it, Fav: Settings.IsFavourite(Inventory.Kind(it.Implant)),
                          Label: Label(it.Implant, false), Worth: Worth(it.Implant)))
           .OrderBy(x => x.Fav ? 0 : 1)
@@ -171,17 +171,17 @@ internal static partial class Lists
         if (_star != null)
             return _star;
 
-        bool font = false;
+        bool hasStar = false;
         try
         {
             // A throw from the font check counts as no star.
-            font = text.font != null && text.font.HasCharacter('\u2605', true, false);
+            hasStar = text.font != null && text.font.HasCharacter('\u2605', true, false);
         }
         catch { }
 
-        _star = "<color=orange>" + (font ? "\u2605" : "*") + "</color>";
+        _star = "<color=orange>" + (hasStar ? "\u2605" : "*") + "</color>";
         Plugin.L.LogInfo(
-          $"list: favourites marked with {(font ? "a star" : "* (the font has no star)")}");
+          $"list: favourites marked with {(hasStar ? "a star" : "* (the font has no star)")}");
         return _star;
     }
 
@@ -236,8 +236,7 @@ internal static partial class Lists
             mine.m_onBtnPress = new UnityEngine.Events.UnityEvent();
             // The bar is captured when the button is made, and that button always drops for this
             // bar.
-            CM_PlayerLobbyBar whose = bar;
-            mine.OnBtnPressCallback += DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>(new Action<int>((_) => DropNow(whose)));
+            mine.OnBtnPressCallback += DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>(new Action<int>((_) => DropNow(bar)));
             // Keeps the map small; a box whose entry is cleared gets a new button the next time it
             // needs one.
             if (DropOf.Count > 20)
@@ -258,13 +257,13 @@ internal static partial class Lists
             mine.SetText(text);
 
         float height = 0f;
-        BoxCollider2D colour = game.GetComponent<BoxCollider2D>() ?? game.GetComponentInChildren<BoxCollider2D>(true);
-        if (colour != null)
+        BoxCollider2D collider = game.GetComponent<BoxCollider2D>() ?? game.GetComponentInChildren<BoxCollider2D>(true);
+        if (collider != null)
         {
             // Collider height in the parent's local units: its size times the ratio of its world
             // scale to the parent's. For example, size 40 at scale 2 under a parent at scale 1
             // gives 80. The 0.0001 floor keeps a zero parent scale from dividing by zero.
-            height = colour.size.y * Math.Abs(colour.transform.lossyScale.y / Math.Max(Math.Abs(game.transform.parent.lossyScale.y), 0.0001f));
+            height = collider.size.y * Math.Abs(collider.transform.lossyScale.y / Math.Max(Math.Abs(game.transform.parent.lossyScale.y), 0.0001f));
         }
 
         if (height < 5f)
@@ -414,8 +413,8 @@ internal static partial class Lists
                     Category = c
                 };
 
-                int views;
-                Il2CppSystem.Collections.Generic.List<BoosterImplantInventoryItem> ordered = Ordered(stand.Real, c, out views);
+                int favourites;
+                Il2CppSystem.Collections.Generic.List<BoosterImplantInventoryItem> ordered = Ordered(stand.Real, c, out favourites);
                 __state = stand;
 
                 // The game shows no more entries than its per-category limit; raise it for the moment.
@@ -433,7 +432,7 @@ internal static partial class Lists
                 stand.Swapped = true;
                 _swaps++;
                 if (Said[c]++ < 3 || _reopening)
-                    Plugin.L.LogInfo($"list: {category}: {ordered.Count} shown ({views} favourites" +
+                    Plugin.L.LogInfo($"list: {category}: {ordered.Count} shown ({favourites} favourites" +
                       $"{(stand.Limit >= 0 ? $"; the game's {stand.Limit} slots made {ordered.Count}" : "")})");
             }
             catch (Exception ex)
