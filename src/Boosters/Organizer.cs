@@ -207,9 +207,9 @@ internal static class Organizer
     /// </summary>
     private static bool Own(CM_PlayerLobbyBar? bar)
     {
-        var mine = bar?.m_player;
+        var player = bar?.m_player;
         var local = SNetwork.SNet.LocalPlayer;
-        return mine != null && local != null && mine.Pointer == local.Pointer;
+        return player != null && local != null && player.Pointer == local.Pointer;
     }
 
     /// <summary>
