@@ -156,7 +156,7 @@ internal static class Organizer
     private static readonly Color RowLit = Art.Hex("#2E3743", 0.98f);
     private static readonly Color FavBg = Art.Hex("#3B3116", 0.97f);
     private static readonly Color FavLit = Art.Hex("#54451E", 0.98f);
-    private static readonly Color Gold = Art.Hex("#FFC83D", 1f);
+    private static readonly Color Gold = Art.Hex(GoldText, 1f);
     private static readonly Color StarOff = Art.Hex("#7A838D", 0.9f);
     private static readonly Color LineColour = Art.Hex("#4E5761", 1f);
     private static readonly Color TabBg = Art.Hex("#1C2127", 0.96f);
