@@ -39,7 +39,7 @@ internal static class Organizer
     private static readonly Color RowLit = Art.Hex("#2E3743", 0.98f);
     private static readonly Color FavBg = Art.Hex("#3B3116", 0.97f);
     private static readonly Color FavLit = Art.Hex("#54451E", 0.98f);
-    private static readonly Color Gold = Art.Hex("#FFC83D", 1f);
+    private static readonly Color Gold = Art.Hex(GoldText, 1f);
     private static readonly Color StarOff = Art.Hex("#7A838D", 0.9f);
     private static readonly Color LineColour = Art.Hex("#4E5761", 1f);
     private static readonly Color TabBg = Art.Hex("#1C2127", 0.96f);
@@ -104,10 +104,10 @@ internal static class Organizer
 
     private static bool Own(CM_PlayerLobbyBar bar)
     {
-        SNet_Player mine = bar != null ? bar.m_player : null;
+        SNet_Player player = bar != null ? bar.m_player : null;
         SNet_Player local = SNet.LocalPlayer;
         // The two players are compared by native pointer, not by wrapper object.
-        return mine != null && local != null && mine.Pointer == local.Pointer;
+        return player != null && local != null && player.Pointer == local.Pointer;
     }
 
     /// <summary>
@@ -312,22 +312,22 @@ internal static class Organizer
 
         // The scale-up, and the room read off in pixels for the log.
         (float w, float h) = Px(reach);
-        float full = _cam != null ? _cam.pixelWidth : Screen.width;
-        float full2 = _cam != null ? _cam.pixelHeight : Screen.height;
+        float camW = _cam != null ? _cam.pixelWidth : Screen.width;
+        float camH = _cam != null ? _cam.pixelHeight : Screen.height;
         float upScale = 1f;
-        if (w > 1f && h > 1f && full > 1f && full2 > 1f)
+        if (w > 1f && h > 1f && camW > 1f && camH > 1f)
         {
             // The popup is scaled up to fill at most 95% of the camera's width and 90% of its
             // height, between 1x and 1.5x. For example, a 1200x700 px reach on a 1920x1080 camera
             // gives min(1.52, 1.389) = 1.389.
-            upScale = Math.Clamp(Math.Min(full * 0.95f / w, full2 * 0.9f / h), 1f, MaxScale);
+            upScale = Math.Clamp(Math.Min(camW * 0.95f / w, camH * 0.9f / h), 1f, MaxScale);
             // Up to 2% larger is not worth scaling.
             if (upScale > 1.02f) _popup.transform.localScale *= upScale;
             else upScale = 1f;
         }
 
         (float aw, float ah) = Px(_area);
-        Plugin.L.LogInfo($"organizer: the page's room {_area.W:0}x{_area.H:0} units, {aw:0}x{ah:0} px of the camera's {full:0}x{full2:0} (screen {Screen.width}x{Screen.height}){(upScale > 1f ? $" (the popup {upScale:0.00} times its size)" : "")}; layer {_layer}, sorting {_sortLayer}/{_order}; {(_iconLike != null ? "icons' sprites from " + _iconLike.name : "no icons")}");
+        Plugin.L.LogInfo($"organizer: the page's room {_area.W:0}x{_area.H:0} units, {aw:0}x{ah:0} px of the camera's {camW:0}x{camH:0} (screen {Screen.width}x{Screen.height}){(upScale > 1f ? $" (the popup {upScale:0.00} times its size)" : "")}; layer {_layer}, sorting {_sortLayer}/{_order}; {(_iconLike != null ? "icons' sprites from " + _iconLike.name : "no icons")}");
     }
 
     // Only the first time: what hangs under the popup, its sorting orders and whether a renderer is really on.
@@ -487,7 +487,7 @@ internal static class Organizer
         foreach ((string name, List<Entry> entries) in groups)
         {
             int taken = 0;
-            bool spent = false;   // the group began on an earlier page
+            bool more = false;   // the group began on an earlier page
             while (taken < entries.Count)
             {
                 int need = 1 + Math.Min(entries.Count - taken, 3);
@@ -496,9 +496,9 @@ internal static class Organizer
                 // needs 4 and so moves on. An empty page always takes the group, even when `need`
                 // is over `max`.
                 if (page.Count > 0 && page.Count + need > max) { pages.Add(page); page = new List<Cell>(); }
-                page.Add(new Cell { Head = name, HeadCount = entries.Count, More = spent });
+                page.Add(new Cell { Head = name, HeadCount = entries.Count, More = more });
                 while (taken < entries.Count && page.Count < max) page.Add(new Cell { E = entries[taken++] });
-                if (taken < entries.Count) { pages.Add(page); page = new List<Cell>(); spent = true; }
+                if (taken < entries.Count) { pages.Add(page); page = new List<Cell>(); more = true; }
             }
         }
         if (page.Count > 0) pages.Add(page);
